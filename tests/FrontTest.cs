@@ -17,6 +17,11 @@ namespace Get.Front.CaltaLin.Tests
     /// </summary>
     public abstract class FrontTest : IDisposable
     {
+        /// <summary>
+        /// An order of two eligible dishes with card 123,45678 bound and its allowance put on.
+        /// </summary>
+        protected const string BoundOrder = "new\ndish Обед\ndish Обед\nbutton 123,45678";
+
         private readonly StringWriter _output = new StringWriter();
         protected readonly TalonServer Talon = new TalonServer(Path.Combine(AppContext.BaseDirectory, "cards.json"));
         protected readonly FrontHost.Front Front;

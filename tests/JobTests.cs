@@ -7,8 +7,6 @@ namespace Get.Front.CaltaLin.Tests
     /// </summary>
     public class JobTests : FrontTest
     {
-        private const string BoundOrder = "new\ndish Обед\ndish Обед\nbutton 123,45678\n";
-
         [Fact]
         public void Start_RegistersPaymentSystemAndButton_AndNotifies()
         {
@@ -22,7 +20,7 @@ namespace Get.Front.CaltaLin.Tests
         [Fact]
         public void Button_BindsGuest_AndPutsAllowanceOnOrder()
         {
-            var output = Run(BoundOrder + "show");
+            var output = Run(BoundOrder + "\nshow");
 
             Assert.Contains("Гость успешно привязан к заказу 1. Доступная компенсация: 300; Всего доступных компенсаций: 20", output);
             Assert.Contains("[payment] Корпоративное питание 300 New", output);
@@ -41,7 +39,7 @@ namespace Get.Front.CaltaLin.Tests
         [Fact]
         public void Pay_ChargesServiceOnce_AndMarksOrderCharged()
         {
-            var output = Run(BoundOrder + "pay\nshow");
+            var output = Run(BoundOrder + "\npay\nshow");
 
             Assert.Contains("Списание компенсации по заказу 1 прошло успешно.", output);
             Assert.Contains("[payment] Корпоративное питание 300 Processed", output);
@@ -52,7 +50,7 @@ namespace Get.Front.CaltaLin.Tests
         [Fact]
         public void PaymentDeleted_RefundsChargedOrder_AndUnbindsGuest()
         {
-            var output = Run(BoundOrder + "pay\ndelete\nadd 300");
+            var output = Run(BoundOrder + "\npay\ndelete\nadd 300");
 
             Assert.Contains("Возврат компенсации прошел успешно. Гость отвязан от заказа.", output);
             Assert.Contains("Информация о госте не найдена в заказе.", output);
@@ -63,7 +61,7 @@ namespace Get.Front.CaltaLin.Tests
         [Fact]
         public void OrderReturned_RefundsChargedOrder_AndUnbindsGuest()
         {
-            var output = Run(BoundOrder + "close\nreturn");
+            var output = Run(BoundOrder + "\nclose\nreturn");
 
             Assert.Contains("Возврат компенсации прошел успешно. Гость отвязан от заказа.", output);
             Assert.Contains("[front] order 1 returned", output);
@@ -73,7 +71,7 @@ namespace Get.Front.CaltaLin.Tests
         [Fact]
         public void PaymentScreen_WarnsWhenProcessedPaymentExceedsEligibleDishes()
         {
-            var output = Run(BoundOrder + "pay\nremove Обед\nscreen");
+            var output = Run(BoundOrder + "\npay\nremove Обед\nscreen");
 
             Assert.Contains("[error] GalmeNex Plugin: В заказе присутствует проведенный платеж 'Корпоративное питание'", output);
         }

@@ -105,8 +105,6 @@ namespace Get.Front.CaltaLin.Tests
 
     public class PayRuleTests : FrontTest
     {
-        private const string BoundOrder = "new\ndish Обед\ndish Обед\nbutton 123,45678";
-
         [Fact]
         public void RepeatedPay_SendsNothing()
         {
