@@ -28,10 +28,9 @@ namespace Get.Front.CaltaLin
         {
             try
             {
-                // Registrations collect in a local set and reach _subs only once all five succeed;
-                // if one throws, the ones already added stay undisposed, since Dispose only sees
-                // _subs.
-                var subs = new CompositeDisposable();
+                // Registrations collect in a set that _subs holds from the start, so if one
+                // throws, Dispose still releases the ones already added.
+                var subs = _subs = new CompositeDisposable();
 
                 // The processor goes into a static field before it is registered, so code outside
                 // this class can reach it through CaltaLinPlugin.PaymentProcessor.
@@ -90,7 +89,6 @@ namespace Get.Front.CaltaLin
 
         public void Dispose()
         {
-            // _subs stays null when the constructor failed before it was set.
             _subs?.Dispose();
         }
     }

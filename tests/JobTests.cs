@@ -29,11 +29,15 @@ namespace Get.Front.CaltaLin.Tests
         [Fact]
         public void PaymentAdded_AsksServiceAgain_AndSetsMaxSum()
         {
-            var output = Run("new\ndish Обед\nbutton 123,45678\ndish Обед\nadd 1000\nshow");
+            Start("new\ndish Обед\nbutton 123,45678\ndish Обед");
+            Allowance["AMCOM"] = 250;
 
-            Assert.Contains("[payment] Корпоративное питание 300 New", output);
-            Assert.DoesNotContain("1000", output);
-            Assert.Equal(2, output.Split("Request url - [GET][getTalon24").Length - 1);
+            Front.Execute("add 1000");
+            Front.Execute("show");
+
+            Assert.Contains("[payment] Корпоративное питание 250 New", Output);
+            Assert.DoesNotContain("1000", Output);
+            Assert.Equal(2, Output.Split("Request url - [GET][getTalon24").Length - 1);
         }
 
         [Fact]

@@ -79,6 +79,7 @@ namespace Get.Front.CaltaLin.Tests
     {
         [Theory]
         [InlineData("007B00B26E", true, "[notification] GalmeNex Plugin: Гость успешно привязан к заказу 1.")]
+        [InlineData("0005003039", true, "[notification] GalmeNex Plugin: Гость успешно привязан к заказу 1.")]
         [InlineData("12", false, "[popup error] Некорректный формат карты. Попробуйте еще раз.")]
         [InlineData("999,99999", false, "[popup error] Не удалось найти или добавить гостя в заказ.")]
         [InlineData("123,11111", false, "[popup error] Нет преференций для оплаты. Гость не будет добавлен к заказу.")]
@@ -157,6 +158,19 @@ namespace Get.Front.CaltaLin.Tests
             Assert.DoesNotContain("setTalon24", output);
             Assert.DoesNotContain("Гость отвязан", output);
             Assert.Contains("[payment] Корпоративное питание 300 New", output);
+        }
+
+        [Fact]
+        public void Delete_OfChargedPayment_IsRefused_WhenRefundFails()
+        {
+            Start(BoundOrder + "\npay");
+            Talon.Dispose();
+
+            Front.Execute("delete");
+            Front.Execute("show");
+
+            Assert.Contains("[cancelled] Ошибка возврата компенсация.", Output);
+            Assert.Contains("[payment] Корпоративное питание 300 Processed", Output);
         }
 
         private class Prepay : IPaymentItem

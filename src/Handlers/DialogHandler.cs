@@ -97,12 +97,12 @@ namespace Get.Front.CaltaLin.Handlers
                 PluginContext.Log.Info($"[DialogHandler] - Scaned card: {card}");
             }
 
-            // In hex mode the leading zeros are stripped before splitting, so the first two
+            // In hex mode the leading zero bytes are stripped before splitting, so the first two
             // remaining hex digits become fcard. For example "00A1B2C3" becomes "A1B2C3", giving
-            // fcard 0xA1 and ncard 0xB2C3.
+            // fcard 0xA1 and ncard 0xB2C3, and "0005003039" gives fcard 0x05.
             if (Settings.Default.HexFormat)
             {
-                for (; card.StartsWith("0"); card = card.Remove(0, 1)) { }
+                for (; card.StartsWith("00"); card = card.Remove(0, 2)) { }
             }
             else
             {

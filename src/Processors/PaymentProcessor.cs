@@ -108,6 +108,8 @@ namespace Get.Front.CaltaLin.Processors
                     operationService.DeletePaymentItem(paymentItem, order, CaltaLinPlugin.Credentials);
                     return;
                 }
+                // The service's fresh allowance replaces the one saved at the scan.
+                orderData.MaxSum = compensation.Amcom;
 
                 var amountDishes = dishes.Select(p => p.ResultSum).Sum();
                 // Throwing here instead of showing a popup sends control to the handler below.
@@ -154,7 +156,7 @@ namespace Get.Front.CaltaLin.Processors
                 }
 
                 var dishes = order.Items?.OfType<IOrderProductItem>()
-                    .Where(i => Properties.Settings.Default.Categories.Contains(i.Product.Category?.Name ?? string.Empty))
+                    .Where(i => !i.Deleted && Properties.Settings.Default.Categories.Contains(i.Product.Category?.Name ?? string.Empty))
                     .ToList() ?? new List<IOrderProductItem>();
 
                 if (!dishes.Any())
@@ -183,17 +185,16 @@ namespace Get.Front.CaltaLin.Processors
                 CustomDataHandler.AddOrUpdate(orderData);
                 var response = ApiClient.PayOrder(orderData).ConfigureAwait(false).GetAwaiter().GetResult() ?? throw new PaymentActionFailedException("Ошибка оплаты. Обратитесь в техническую поддержку.");
                 
-                // -1 is the service's failure code. The close time stays saved, so the next
-                // attempt sends the request again.
-                if (response.Error == -1)
+                // Any code but 0 is a failure. The close time stays saved, so the next attempt
+                // sends the request again.
+                if (response.Error != 0)
                 {
                     PluginContext.Log.Error($"Error pay order. Response: {response.Error}");
                     throw new PaymentActionFailedException($"Ошибка списания компенсации по заказу {orderData.OrderNumber}. Отмените оплату заказа и обратитесь в техническую поддержку.");
                 }
 
                 orderData.PayOrderResponse = response;
-                // Only code 0 marks the order as charged. Any other code apart from -1 leaves
-                // OrderClosed false, so deletion and return will not try a refund for it.
+                // Only code 0 reaches this point and marks the order as charged.
                 orderData.OrderClosed = response.Error == 0;
                 CustomDataHandler.AddOrUpdate(orderData);
 
@@ -249,7 +250,7 @@ namespace Get.Front.CaltaLin.Processors
                     if (orderData.OrderClosed)
                     {
                         var result = ReturnOrderPay(orderData);
-                        if (result == null || result.Error == -1)
+                        if (result == null || result.Error != 0)
                         {
                             PluginContext.Log.Error($"ReturnPay result is {result?.Error}");
                             throw new PaymentActionFailedException("Ошибка возврата компенсация. Обратитесь в техническую поддержку.");
@@ -369,8 +370,8 @@ namespace Get.Front.CaltaLin.Processors
         }
 
         /// <summary>
-        /// Returns null on any failure, including a null reply. Callers treat null the same as
-        /// Error -1.
+        /// Returns null on any failure, including a null reply. Callers treat null the same as a
+        /// non-zero Error.
         /// </summary>
         private static PayOrderResponse ReturnOrderPay(OrderData orderData)
         {
@@ -389,9 +390,8 @@ namespace Get.Front.CaltaLin.Processors
 
         /// <summary>
         /// Returns true only when a charged order was refunded and its record removed. It returns
-        /// false when there is no record, the order was never charged, or the refund failed.
-        /// OnPaymentDeleting ignores the result, so the deletion goes ahead in every one of these
-        /// cases.
+        /// false when there is no record or the order was never charged, and the deletion goes
+        /// ahead; a failed refund throws, so the charged payment is not deleted.
         /// </summary>
         private static bool DeletePayment(IOrder order)
         {
@@ -402,10 +402,10 @@ namespace Get.Front.CaltaLin.Processors
                     if (orderData.OrderClosed)
                     {
                         var result = ReturnOrderPay(orderData);
-                        if (result == null || result.Error == -1)
+                        if (result == null || result.Error != 0)
                         {
                             PluginContext.Log.Error($"ReturnPay result is {result?.Error}");
-                            return false;
+                            throw new PaymentActionFailedException("Ошибка возврата компенсация. Обратитесь в техническую поддержку.");
                         }
 
                         CustomDataHandler.Remove(order.Id);
