@@ -3,7 +3,7 @@ namespace Get.Front.CaltaLin.Constants
     internal class Consts
     {
         /// <summary>
-        /// The same sender name that the handlers write out as a literal in their popups.
+        /// The sender name of the handlers' popups and messages.
         /// </summary>
         internal const string Sender = "GalmeNex Plugin";
         internal const string OrderExternalKey = "GalmeNex";

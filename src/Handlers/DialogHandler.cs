@@ -1,4 +1,5 @@
 using Get.Front.CaltaLin.Api;
+using Get.Front.CaltaLin.Constants;
 using Get.Front.CaltaLin.DTOs;
 using Get.Front.CaltaLin.Extensions;
 using Get.Front.CaltaLin.Properties;
@@ -73,7 +74,7 @@ namespace Get.Front.CaltaLin.Handlers
                 EnableCardSlider = true,
                 TabTitleBarcode = "Отсканируйте карту гостя"
             };
-            var inputDialogResult = tuple.viewManager.ShowExtendedInputDialog("GalmeNex Plugin",
+            var inputDialogResult = tuple.viewManager.ShowExtendedInputDialog(Consts.Sender,
                 "Просканируйте карту гостя",
                 inputDialogSettings,
                 null,
@@ -172,7 +173,7 @@ namespace Get.Front.CaltaLin.Handlers
             PluginContext.Log.Info($"Guest successfully added to order {tuple.order.Number} (id: {tuple.order.Id}).");
 
             PluginContext.Operations.AddNotificationMessage($"Гость успешно привязан к заказу {tuple.order.Number}. Доступная компенсация: {orderData.MaxSum}; Всего доступных компенсаций: {compensation.Kol}",
-                "GalmeNex Plugin");
+                Consts.Sender);
 
             return orderData;
         }

@@ -1,3 +1,4 @@
+using Get.Front.CaltaLin.Constants;
 using Get.Front.CaltaLin.DTOs;
 using Get.Front.CaltaLin.Extensions;
 using Get.Front.CaltaLin.Properties;
@@ -31,7 +32,7 @@ namespace Get.Front.CaltaLin.Handlers
 
                 if (!orderProductItems.Any())
                 {
-                    tuple.viewManager.ShowOkPopup("GalmeNex Plugin", "Невозможно добавить компенсацию в заказ. У блюд отсутсвуют категориии, указанные в конфигурационном файле.");
+                    tuple.viewManager.ShowOkPopup(Consts.Sender, "Невозможно добавить компенсацию в заказ. У блюд отсутсвуют категориии, указанные в конфигурационном файле.");
                     return;
                 }
 
@@ -72,7 +73,7 @@ namespace Get.Front.CaltaLin.Handlers
             {
                 PluginContext.Log.Error(ex);
 
-                tuple.viewManager.ShowOkPopup("GalmeNex Plugin", "Ошибка добавления оплаты в заказ. Попробуйте еще раз или обратитесь в техническую поддержку.");
+                tuple.viewManager.ShowOkPopup(Consts.Sender, "Ошибка добавления оплаты в заказ. Попробуйте еще раз или обратитесь в техническую поддержку.");
             }
         }
 
@@ -110,8 +111,8 @@ namespace Get.Front.CaltaLin.Handlers
 
                 var message = $"В заказе присутствует проведенный платеж '{processedPayment.Type.Name}' на сумму {processedPayment.Sum:C2}. Однако, состав заказа не подходит под условия списания компенсации. Удалите платеж вручную или дополните заказ необходимыми позициями для списания компенсации.";
 
-                tuple.operationService.AddErrorMessage(message, "GalmeNex Plugin");
-                tuple.viewManager.ShowOkPopup("GalmeNex Plugin", message);
+                tuple.operationService.AddErrorMessage(message, Consts.Sender);
+                tuple.viewManager.ShowOkPopup(Consts.Sender, message);
             }
             catch (Exception ex)
             {
