@@ -54,7 +54,7 @@ namespace Get.Front.CaltaLin
                     PluginContext.Log.Error("Error getting payment type. Check that the configured payment type is correct and try again.");
                 if (!PluginSettingsHelper.VidCorrect)
                     throw new SettingsException("Incorrrect Vid.");
-                if (!PluginSettingsHelper.KassIdCorecct)
+                if (!PluginSettingsHelper.KassIdCorrect)
                     throw new SettingsException("Incorrrect KassId.");
 
                 PluginContext.Operations.AddNotificationMessage("Плагин корпоративного питания успешно запущен.", "Corpit Plugin");

@@ -163,7 +163,7 @@ namespace Get.Front.CaltaLin.Helpers
         /// <summary>
         /// Проверяет корректно ли значение kassId
         /// </summary>
-        internal static bool KassIdCorecct {
+        internal static bool KassIdCorrect {
             get {
                 try
                 {
