@@ -69,7 +69,7 @@ namespace Get.Front.CaltaLin.Api
             {
                 // The warning is shown on every failed request; rethrowing leaves each caller to
                 // decide between propagating and returning null.
-                Resto.Front.Api.PluginContext.Operations.AddErrorMessage("Проверьте подключение к интернету. Не удалось отправить запрос.", "Canteen Plugin", default(TimeSpan?));
+                Resto.Front.Api.PluginContext.Operations.AddErrorMessage("Проверьте подключение к интернету. Не удалось отправить запрос.", "Canteen Plugin");
                 throw;
             }
         }

@@ -12,12 +12,12 @@ namespace Get.Front.CaltaLin.Extensions
         /// </summary>
         internal static void Error(this ILog log, Exception ex)
         {
-            log.Error(Settings.Default.FullLog ? $"{ex.ToString()}" : $"{ex.Message}");
+            log.Error(Settings.Default.FullLog ? ex.ToString() : ex.Message);
         }
 
         internal static void Error(this ILog log, Exception ex, string source)
         {
-            log.Error(Settings.Default.FullLog ? $"[{source}] - {ex.ToString()}" : $"[{source}] - {ex.Message}");
+            log.Error(Settings.Default.FullLog ? $"[{source}] - {ex}" : $"[{source}] - {ex.Message}");
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Get.Front.CaltaLin.Handlers
             PluginContext.Operations.AddOrUpdateCustomData(key, JsonConvert.SerializeObject(externalData));
             if(Properties.Settings.Default.FullLog)
             PluginContext.Log.Info(string.Format("Order {0} (id: {1}). ExternalData has been successfully added. Current ExternalData:\n{2}", order.Number, order.Id,
-                            JsonConvert.SerializeObject(externalData, Formatting.Indented).ToString()));
+                            JsonConvert.SerializeObject(externalData, Formatting.Indented)));
         }
         /// <summary>
         /// Returns false both when no entry exists and when the stored JSON deserializes to null,
@@ -91,7 +91,7 @@ namespace Get.Front.CaltaLin.Handlers
             PluginContext.Operations.AddOrUpdateCustomData(key, jsonData);
             if (Properties.Settings.Default.FullLog)
                 PluginContext.Log.Info(string.Format("Order {0} (id: {1}). ExternalData has been successfully added. Current ExternalData:\n{2}", order.Number, order.Id,
-                    JsonConvert.SerializeObject(externalData, Formatting.Indented).ToString()));
+                    JsonConvert.SerializeObject(externalData, Formatting.Indented)));
             return !string.IsNullOrEmpty(PluginContext.Operations.TryGetCustomData(key));
         }
         public static List<OrderData> AllExternalData()

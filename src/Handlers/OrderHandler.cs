@@ -65,7 +65,7 @@ namespace Get.Front.CaltaLin.Handlers
 
                 existingPayment = tuple.order.Payments.FirstOrDefault(p => p.Type.Id == CaltaLinPlugin.PaymentType.Id);
 
-                tuple.operationService.ChangePaymentItemSum((decimal)orderData.MaxSum, (decimal)orderData.MaxSum, (decimal)orderData.MaxSum, existingPayment, tuple.order, CaltaLinPlugin.Credentials);
+                tuple.operationService.ChangePaymentItemSum(orderData.MaxSum, orderData.MaxSum, orderData.MaxSum, existingPayment, tuple.order, CaltaLinPlugin.Credentials);
 
                 CustomDataHandler.AddOrUpdate(orderData);
             }
