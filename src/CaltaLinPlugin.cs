@@ -39,7 +39,6 @@ namespace Get.Front.CaltaLin
                 subs.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(OrderHandler.CheckProcessedPayment));
                 subs.Add(new ApiClient());
                 subs.Add(new ButtonsHandler());
-                _subs = subs;
 
                 // Settings are checked only after every subscription exists, so a bad setting that
                 // shuts the plugin down still leaves _subs set for Dispose.

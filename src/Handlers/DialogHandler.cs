@@ -185,9 +185,7 @@ namespace Get.Front.CaltaLin.Handlers
         {
             try
             {
-                var compensations = await ApiClient.GetCard(fcard, ncard).ConfigureAwait(false);
-
-                return compensations;
+                return await ApiClient.GetCard(fcard, ncard).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is WebException)
             {

@@ -50,10 +50,9 @@ namespace Get.Front.CaltaLin.Helpers
                 // unlike the cases below that return false.
                 if (Settings.Default.Categories == null || Settings.Default.Categories.Count == 0)
                 {
-                    var ex = new CategorySettingException("Category field in the configuration file is not filled in. Fill out the config and restart iikoFront.");
                     PluginContext.Operations.AddErrorMessage("Не заполнено поле категорий в конфигурационном файле. Заполните конфигурационный файл и перезагрузите iikoFront.",
                        "UralCorpit Plugin");
-                    throw ex;
+                    throw new CategorySettingException("Category field in the configuration file is not filled in. Fill out the config and restart iikoFront.");
                 }
                 // Reached only when the setting is filled in; an empty assortment returns false
                 // without throwing.

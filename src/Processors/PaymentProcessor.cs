@@ -27,9 +27,6 @@ namespace Get.Front.CaltaLin.Processors
     /// </summary>
     internal class PaymentProcessor : IPaymentProcessor
     {
-        public PaymentProcessor()
-        {
-        }
         /// <summary>
         /// The key identifies this payment system to the front and must stay unchanged once payment
         /// types are bound to it.
